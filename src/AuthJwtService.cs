@@ -1,0 +1,101 @@
+using ZALVATIA.Auth.Shared.Models.Interfaces;
+using ZALVATIA.Auth.Shared.Models;
+using ZALVATIA.Auth.Shared.Services.Interfaces;
+using System.IdentityModel.Tokens.Jwt;
+using ZALVATIA.Auth.Shared.Misc;
+
+namespace ZALVATIA.Auth.Services
+{
+    public class AuthJwtService : IAuthJwtService
+    {
+        public bool IsTokenValid(string jwttoken)
+        {
+            bool isvalid = false;
+            if (!string.IsNullOrEmpty(jwttoken))
+            {
+                var token = new JwtSecurityTokenHandler().ReadJwtToken(jwttoken);
+                isvalid = token.ValidTo >= DateTime.UtcNow;
+            }
+            return isvalid;
+        }
+
+        public async Task<bool> IsTokenValidAsync(string jwttoken)
+        {
+            return await Task.Run(()=>IsTokenValid(jwttoken));
+        }
+
+        public IAuthClaimBase? GetClaimFromJwt(string jwttoken, string claim)
+        {
+            IAuthClaimBase? data = null;
+
+            var token =new JwtSecurityTokenHandler().ReadJwtToken(jwttoken);
+            var clm = token.Claims.SingleOrDefault(e => e.Type.Equals(claim));
+
+            if (clm != null)
+            {
+                data = new AuthClaimBase()
+                {
+                    Key = claim,
+                    Value= clm.Value,
+                };
+            }
+
+            return data;
+        }
+
+        public async Task<IAuthClaimBase?> GetClaimFromJwtAsync(string jwttoken, string claim)
+        {
+            return await Task.Run(() => GetClaimFromJwt(jwttoken, claim));
+        }
+
+        public IList<IAuthClaimBase> GetClaimsListFromJwt(string jwttoken)
+        {
+            var token = new JwtSecurityTokenHandler().ReadJwtToken(jwttoken);
+            var lst = token.Claims.Select(e => new AuthClaimBase()
+            {
+                Key = e.Type,
+                Value = e.Value,
+            }).ToList();
+            
+            return lst.ToList<IAuthClaimBase>();
+        }
+
+        public async Task<IList<IAuthClaimBase>> GetClaimsListFromJwtAsync(string jwttoken)
+        {
+            return await Task.Run(() => GetClaimsListFromJwt(jwttoken));
+        }
+
+        public IAuthIdentityJwt GetIdentityJwt(string jwttoken)
+        {
+            IAuthIdentityJwt info = new AuthIdentityJwt();            
+
+            if (IsTokenValid(jwttoken))
+            {
+                info.User = new AuthUser();
+                info.User.ID = Guid.Parse(GetClaimFromJwt(jwttoken, eAuthClaimsExtension.UserKey.ToString())?.Value ?? Guid.Empty.ToString() );
+                info.User.Username = GetClaimFromJwt(jwttoken, eAuthClaimsExtension.UserName.ToString())?.Value ?? info.User.ID.ToString();
+                info.User.RoleCode= GetClaimFromJwt(jwttoken, eAuthClaimsExtension.RoleCode.ToString())?.Value ?? eAuthRoleCodes.User.ToString();
+                var applicationCode = GetClaimFromJwt(jwttoken, eAuthClaimsExtension.Application.ToString())?.Value ?? string.Empty;
+
+                if (applicationCode != null)
+                {
+                    info.Application = new AuthApplication()
+                    {
+                        Code = applicationCode
+                    };
+                }
+
+                info.Claims = GetClaimsListFromJwt(jwttoken);
+
+                info.IsAuthenticated = true;
+            }
+
+            return info;
+        }
+
+        public async Task<IAuthIdentityJwt> GetIdentityJwtAsync(string jwttoken)
+        {
+            return await Task.Run(()=>GetIdentityJwt(jwttoken));
+        }
+    }
+}
