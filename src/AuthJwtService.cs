@@ -72,10 +72,10 @@ namespace ZALVATIA.Auth.Services
             if (IsTokenValid(jwttoken))
             {
                 info.User = new AuthUser();
-                info.User.ID = Guid.Parse(GetClaimFromJwt(jwttoken, eAuthClaimsExtension.UserKey.ToString())?.Value ?? Guid.Empty.ToString() );
+                info.User.ID = Guid.Parse(GetClaimFromJwt(jwttoken, eAuthClaimsExtension.UserId.ToString())?.Value ?? Guid.Empty.ToString() );
                 info.User.Username = GetClaimFromJwt(jwttoken, eAuthClaimsExtension.UserName.ToString())?.Value ?? info.User.ID.ToString();
                 info.User.RoleCode= GetClaimFromJwt(jwttoken, eAuthClaimsExtension.RoleCode.ToString())?.Value ?? eAuthRoleCodes.User.ToString();
-                var applicationCode = GetClaimFromJwt(jwttoken, eAuthClaimsExtension.Application.ToString())?.Value ?? string.Empty;
+                var applicationCode = GetClaimFromJwt(jwttoken, eAuthClaimsExtension.ApplicationClaim.ToString())?.Value ?? string.Empty;
 
                 if (applicationCode != null)
                 {

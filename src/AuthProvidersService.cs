@@ -84,7 +84,7 @@ namespace ZALVATIA.Auth.Services
 
                         IAuthCredential credential = new AuthCredential()
                         {
-                            Application = _jwtService.GetClaimFromJwt(provider.JwtAccessToken, eAuthClaimsExtension.Application.ToString())?.Value ?? string.Empty,
+                            Application = _jwtService.GetClaimFromJwt(provider.JwtAccessToken, eAuthClaimsExtension.ApplicationClaim.ToString())?.Value ?? string.Empty,
                             JwtAccessToken = provider.JwtAccessToken
                         };
 

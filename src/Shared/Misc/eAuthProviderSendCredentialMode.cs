@@ -1,0 +1,9 @@
+namespace ZALVATIA.Auth.Shared.Misc
+{
+    public enum eAuthProviderSendCredentialMode
+    {
+        Json,
+        Multiform,
+        form_urlencode = Multiform
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZALVATIA.Auth.Shared.Misc
+{
+    public enum eAuthRoleCodes
+    {
+        User
+    }
+}

@@ -1,0 +1,7 @@
+namespace ZALVATIA.Auth.Shared.Models.Interfaces
+{
+    public interface IAuthApplication
+    {
+        string Code { get; set; }
+    }
+}
