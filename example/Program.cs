@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ZALVATIA.Auth.Services;
 using ZALVATIA.Auth.Shared.Misc;
+using ZALVATIA.Auth.Shared.Misc.Interfaces;
 using ZALVATIA.Auth.Shared.Models;
 using ZALVATIA.Auth.Shared.Models.Interfaces;
 using ZALVATIA.Auth.Shared.Services.Interfaces;
@@ -21,8 +22,10 @@ namespace Example
             }
 
             var configuration = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json").Build();
+            var jwtConfig = configuration.GetSection("JwtConfig").Get<JwtConfig>()!;
             using var services = new ServiceCollection()
                 .AddSingleton<IConfiguration>(configuration)
+                .AddSingleton<IJwtConfig>(jwtConfig)
                 .AddLogging(logging => logging.AddConsole())
                 .AddSingleton<IJwtService, JwtService>()
                 .AddSingleton<IAuthJwtService, AuthJwtService>()
@@ -31,7 +34,6 @@ namespace Example
                 .BuildServiceProvider();
             var jwtService = services.GetRequiredService<IJwtService>();
             var authJwtService = services.GetRequiredService<IAuthJwtService>();
-            var jwtConfig = configuration.GetSection("JwtConfig").Get<JwtConfig>()!;
 
             var user = new AuthUser { ID = Guid.NewGuid(), Username = args[0], RoleCode = args[1] };
             var credential = jwtService.GenerateTokens(jwtConfig, new AuthCredential { Username = user.Username, Application = "example" }, user);
@@ -44,13 +46,12 @@ namespace Example
 
             var providerService = services.GetRequiredService<IAuthProviderService>();
             var providersService = services.GetRequiredService<IAuthProvidersService>();
-            var external = configuration["Security:ExternalProviders:0:Name"]!;
             var providers = new[]
             {
                 await providerService.GetAuthenticationProvider(),
-                await providerService.GetProvider(external),
+                await providerService.GetProvider(configuration["Security:ExternalProviders:0:Name"]!),
                 await providersService.GetAuthenticationProvider(),
-                await providersService.GetProvider(external)
+                await providersService.GetProvider(configuration["Security:ExternalProviders:1:Name"]!)
             };
             foreach (var provider in providers)
                 Print(provider.Name, authJwtService.GetIdentityJwt(provider.JwtAccessToken));

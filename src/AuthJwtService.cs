@@ -2,16 +2,30 @@ using ZALVATIA.Auth.Shared.Models.Interfaces;
 using ZALVATIA.Auth.Shared.Models;
 using ZALVATIA.Auth.Shared.Services.Interfaces;
 using System.IdentityModel.Tokens.Jwt;
+using System.Text;
+using Microsoft.IdentityModel.Tokens;
 using ZALVATIA.Auth.Shared.Misc;
+using ZALVATIA.Auth.Shared.Misc.Interfaces;
 
 namespace ZALVATIA.Auth.Services
 {
     public class AuthJwtService : IAuthJwtService
     {
+        private readonly IJwtConfig? _jwtConfig;
+
+        /// <summary>
+        /// GetIdentityJwt takes as authenticated only a token signed with this JwtConfig, so
+        /// without one no identity is authenticated.
+        /// </summary>
+        public AuthJwtService(IJwtConfig? jwtConfig = null)
+        {
+            _jwtConfig = jwtConfig;
+        }
+
         public bool IsTokenValid(string jwttoken)
         {
             bool isvalid = false;
-            if (!string.IsNullOrEmpty(jwttoken))
+            if (!string.IsNullOrEmpty(jwttoken) && new JwtSecurityTokenHandler().CanReadToken(jwttoken))
             {
                 var token = new JwtSecurityTokenHandler().ReadJwtToken(jwttoken);
                 isvalid = token.ValidTo >= DateTime.UtcNow;
@@ -69,7 +83,7 @@ namespace ZALVATIA.Auth.Services
         {
             IAuthIdentityJwt info = new AuthIdentityJwt();            
 
-            if (IsTokenValid(jwttoken))
+            if (IsTokenValid(jwttoken) && IsTokenSigned(jwttoken))
             {
                 info.User = new AuthUser();
                 info.User.ID = Guid.Parse(GetClaimFromJwt(jwttoken, eAuthClaimsExtension.UserId.ToString())?.Value ?? Guid.Empty.ToString() );
@@ -96,6 +110,19 @@ namespace ZALVATIA.Auth.Services
         public async Task<IAuthIdentityJwt> GetIdentityJwtAsync(string jwttoken)
         {
             return await Task.Run(()=>GetIdentityJwt(jwttoken));
+        }
+
+        private bool IsTokenSigned(string jwttoken)
+        {
+            return _jwtConfig != null && new JwtSecurityTokenHandler().ValidateTokenAsync(jwttoken, new TokenValidationParameters
+            {
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(_jwtConfig.Secret)),
+                ValidateIssuer = !string.IsNullOrEmpty(_jwtConfig.Issuer),
+                ValidIssuer = _jwtConfig.Issuer,
+                ValidateAudience = !string.IsNullOrEmpty(_jwtConfig.Audience),
+                ValidAudience = _jwtConfig.Audience,
+                ValidateLifetime = false
+            }).Result.IsValid;
         }
     }
 }

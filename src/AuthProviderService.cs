@@ -33,8 +33,7 @@ namespace ZALVATIA.Auth.Services
         private readonly IDictionary<string, IAuthProvider> _authproviders;
     
         /// <summary>
-        /// Leaves the JWT service unset, so a second lookup of a cached provider that supports
-        /// authentication has no service to check its tokens with.
+        /// Checks the cached tokens with a JwtService of its own.
         /// </summary>
         public AuthProviderService(ILogger<AuthProviderService> logger,  
             IConfiguration configuration)
@@ -42,6 +41,7 @@ namespace ZALVATIA.Auth.Services
             _logger = logger;
             _logger.ZALVATIALog().LogDebug("Sono passato dal controller senza il JwtService");
             _configuration = configuration;
+            _jwtService = new JwtService();
             _authproviders = new Dictionary<string, IAuthProvider>();
         }
 
@@ -79,10 +79,9 @@ namespace ZALVATIA.Auth.Services
                 }
                 else
                 {
-                    // SingleOrDefault returns null for an unknown name and throws when two
-                    // external providers share the name.
+                    // An unknown name, or two external providers that share the name, throws.
                     provider = _configuration.GetSection("Security:ExternalProviders").Get<IList<AuthProvider>>()
-                        .SingleOrDefault(e => e.Name.Equals(ProviderName));
+                        ?.SingleOrDefault(e => e.Name.Equals(ProviderName)) ?? throw new InvalidOperationException("Provider " + ProviderName + " non configurato.");
                 }
          
                 // A provider is cached only after a successful login, so a failed login leaves the

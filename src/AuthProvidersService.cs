@@ -24,6 +24,7 @@ namespace ZALVATIA.Auth.Services
             _logger = logger;
             _logger.ZALVATIALog().LogDebug("Sono passato dal controller senza il JwtService");
             _configuration = configuration;
+            _jwtService = new AuthJwtService();
             _authproviders = new Dictionary<string, IAuthProvider>();
         }
 
@@ -53,7 +54,7 @@ namespace ZALVATIA.Auth.Services
                 }
                 else
                 {
-                    provider = _configuration.GetSection("Security:ExternalProviders").Get<IList<AuthProvider>>().SingleOrDefault(e => e.Name.Equals(ProviderName));
+                    provider = _configuration.GetSection("Security:ExternalProviders").Get<IList<AuthProvider>>()?.SingleOrDefault(e => e.Name.Equals(ProviderName)) ?? throw new InvalidOperationException("Provider " + ProviderName + " non configurato.");
                 }
 
                 bool autenticated = !provider.SupportAuthentication();
@@ -150,11 +151,11 @@ namespace ZALVATIA.Auth.Services
 
                         case eAuthProviderSendCredentialMode.form_urlencode:
                             {
-                                credential = await (provider.Url ?? "").PostMultipartAsync(mp => mp.AddStringParts(new
+                                credential = await (provider.Url ?? "").PostUrlEncodedAsync(new
                                     {
                                         Username = provider.Username,
                                         Password = provider.Password
-                                    })).ReceiveJson<AuthCredential>();
+                                    }).ReceiveJson<AuthCredential>();
                                 provider.JwtAccessToken = credential.JwtAccessToken;
                                 result = true;
                             }

@@ -71,14 +71,14 @@ namespace ZALVATIA.Auth.Services
         }
 
         /// <summary>
-        /// Reads the expiry without checking the signature; null or empty input counts as invalid,
-        /// and malformed text throws.
+        /// Reads the expiry without checking the signature; null, empty or malformed input counts
+        /// as invalid.
         /// </summary>
         public bool IsTokenValid(string jwttoken)
         {
             var result = false;
 
-            if (!string.IsNullOrEmpty(jwttoken))
+            if (!string.IsNullOrEmpty(jwttoken) && new JwtSecurityTokenHandler().CanReadToken(jwttoken))
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
                 // A token is still valid at exactly its expiry instant.
@@ -103,7 +103,7 @@ namespace ZALVATIA.Auth.Services
 
         /// <summary>
         /// Reissues an access token from an expired one, keeping its claims but giving it a fresh
-        /// expiry.
+        /// expiry, once the credential's refresh token is found signed, unexpired and marked.
         /// </summary>
         public IAuthCredential RefreshToken(IJwtConfig jwtConfig, IAuthCredential credential)
         {
@@ -133,6 +133,11 @@ namespace ZALVATIA.Auth.Services
             };
 
             tokenHandler.ValidateToken(credential.JwtAccessToken, validationParameters, out var validatedToken);
+
+            var refreshParameters = validationParameters.Clone();
+            refreshParameters.ValidateLifetime = true;
+            if (!tokenHandler.ValidateToken(credential.JwtRefreshToken, refreshParameters, out _).HasClaim(eAuthClaimsExtension.RefreshClaim.ToString(), eAuthClaimsExtension.RefreshClaim.ToString().ToLower()))
+                throw new SecurityTokenValidationException("JwtRefreshToken non valido");
 
             // Registered time, issuer and audience claims are dropped because the descriptor
             // supplies new ones; copying them as well would duplicate them in the payload.

@@ -94,25 +94,33 @@ namespace ZALVATIA.Auth.Services.Tests
         [Fact]
         public void GetIdentityJwt_ReadsTheUserOfAValidTokenOnly()
         {
-            var identity = new AuthJwtService().GetIdentityJwt(Issue().JwtAccessToken);
+            var identity = new AuthJwtService(Config).GetIdentityJwt(Issue().JwtAccessToken);
+            var forged = new JwtService().GenerateTokens(new JwtConfig { Secret = "another-secret-of-thirty-two-characters", Issuer = "issuer",
+                Audience = "audience", AccessExpirationInMinutes = 5, RefreshExpirationInMinutes = 60 }, new AuthCredential(), User).JwtAccessToken;
 
             Assert.True(identity.IsAuthenticated);
             Assert.Equal(User.ID, identity.User?.ID);
             Assert.Equal("Admin", identity.User?.RoleCode);
             Assert.Equal("app", identity.Application?.Code);
-            Assert.False(new AuthJwtService().GetIdentityJwt(Expired(SECRET)).IsAuthenticated);
+            Assert.False(new AuthJwtService(Config).GetIdentityJwt(Expired(SECRET)).IsAuthenticated);
+            Assert.False(new AuthJwtService(Config).GetIdentityJwt(forged).IsAuthenticated);
         }
 
         [Fact]
-        public void RefreshToken_ReissuesAnExpiredTokenSignedWithTheSecret()
+        public void RefreshToken_ReissuesAnExpiredTokenForAValidRefreshTokenOnly()
         {
-            var renewed = new JwtService().RefreshToken(Config, new AuthCredential { JwtAccessToken = Expired(SECRET) }).JwtAccessToken;
+            var tokens = Issue();
+            var renewed = new JwtService().RefreshToken(Config, new AuthCredential { JwtAccessToken = Expired(SECRET), JwtRefreshToken = tokens.JwtRefreshToken }).JwtAccessToken;
 
             Assert.True(new JwtService().IsTokenValid(renewed));
             Assert.Equal(User.ID.ToString(), ClaimOf(renewed, eAuthClaimsExtension.UserId));
             Assert.Equal("app", ClaimOf(renewed, eAuthClaimsExtension.ApplicationClaim));
             Assert.ThrowsAny<SecurityTokenException>(() => new JwtService().RefreshToken(Config,
-                new AuthCredential { JwtAccessToken = Expired("another-secret-of-thirty-two-characters") }));
+                new AuthCredential { JwtAccessToken = Expired("another-secret-of-thirty-two-characters"), JwtRefreshToken = tokens.JwtRefreshToken }));
+            Assert.ThrowsAny<SecurityTokenException>(() => new JwtService().RefreshToken(Config,
+                new AuthCredential { JwtAccessToken = Expired(SECRET), JwtRefreshToken = Expired(SECRET) }));
+            Assert.ThrowsAny<SecurityTokenException>(() => new JwtService().RefreshToken(Config,
+                new AuthCredential { JwtAccessToken = Expired(SECRET), JwtRefreshToken = tokens.JwtAccessToken }));
         }
     }
 }

@@ -10,13 +10,13 @@ namespace ZALVATIA.Auth.Services.Tests
 {
     /// <summary>
     /// Each case runs on AuthProviderService (false) and on AuthProvidersService (true); the
-    /// external provider is configured with the send mode name that each service uses.
+    /// external provider is configured with the send mode that each service handles.
     /// </summary>
     public class ProviderServiceTests
     {
         private const string AUTHENTICATE = "http://authority/Authentication/Authenticate/";
 
-        private static (Func<Task<IAuthProvider>> Authority, Func<string, Task<IAuthProvider>> Provider) Services(bool plural)
+        private static (Func<Task<IAuthProvider>> Authority, Func<string, Task<IAuthProvider>> Provider) Services(bool plural, bool withJwtService = true)
         {
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
             {
@@ -34,20 +34,22 @@ namespace ZALVATIA.Auth.Services.Tests
 
             if (plural)
             {
-                var providers = new AuthProvidersService(NullLogger<AuthProvidersService>.Instance, configuration, new AuthJwtService());
+                var providers = withJwtService ? new AuthProvidersService(NullLogger<AuthProvidersService>.Instance, configuration, new AuthJwtService())
+                    : new AuthProvidersService(NullLogger<AuthProvidersService>.Instance, configuration);
                 return (providers.GetAuthenticationProvider, providers.GetProvider);
             }
-            var provider = new AuthProviderService(NullLogger<AuthProviderService>.Instance, configuration, new JwtService());
+            var provider = withJwtService ? new AuthProviderService(NullLogger<AuthProviderService>.Instance, configuration, new JwtService())
+                : new AuthProviderService(NullLogger<AuthProviderService>.Instance, configuration);
             return (provider.GetAuthenticationProvider, provider.GetProvider);
         }
 
-        [Theory, InlineData(false), InlineData(true)]
-        public async Task Json_LogsInOnceAndCachesTheProvider(bool plural)
+        [Theory, InlineData(false, true), InlineData(true, true), InlineData(false, false), InlineData(true, false)]
+        public async Task Json_LogsInOnceAndCachesTheProvider(bool plural, bool withJwtService)
         {
             using var http = new HttpTest();
             var tokens = JwtServiceTests.Issue();
             http.RespondWithJson(tokens);
-            var services = Services(plural);
+            var services = Services(plural, withJwtService);
 
             var provider = await services.Authority();
             Assert.Same(provider, await services.Authority());
@@ -118,8 +120,11 @@ namespace ZALVATIA.Auth.Services.Tests
             Assert.Equal(tokens.JwtAccessToken, provider.JwtAccessToken);
             var call = http.CallLog.Single();
             Assert.Equal("http://external/login", call.Request.Url.ToString());
-            var form = Assert.IsType<CapturedMultipartContent>(call.HttpRequestMessage.Content);
-            Assert.Equal(["service", "secret"], form.Parts.Cast<CapturedStringContent>().Select(p => p.Content));
+            if (plural)
+                Assert.Equal("Username=service&Password=secret", Assert.IsType<CapturedUrlEncodedContent>(call.HttpRequestMessage.Content).Content);
+            else
+                Assert.Equal(["service", "secret"], Assert.IsType<CapturedMultipartContent>(call.HttpRequestMessage.Content).Parts
+                    .Cast<CapturedStringContent>().Select(p => p.Content));
         }
     }
 }

@@ -38,15 +38,15 @@ namespace AuthAuthority
 
             app.MapPost("/Authentication/RefreshAuthentication/", (HttpRequest request, AuthCredential credential) =>
             {
-                var refresh = request.Headers.Authorization.ToString().Replace("Bearer ", "");
+                // RefreshToken checks the bearer token as the credential's refresh token.
+                credential.JwtRefreshToken = request.Headers.Authorization.ToString().Replace("Bearer ", "");
                 try
                 {
-                    if (jwtService.IsTokenValid(refresh) && jwtService.GetClaimFromJwt(refresh, eAuthClaimsExtension.RefreshClaim.ToString()) != "")
-                        return Results.Ok(jwtService.RefreshToken(jwtConfig, credential));
+                    return Results.Ok(jwtService.RefreshToken(jwtConfig, credential));
                 }
                 catch (Exception e) when (e is ArgumentException || e is SecurityTokenException)
                 {
-                    // A malformed token, or an access token that this server did not sign.
+                    // A missing or malformed token, an expired refresh token, or one that this server did not sign.
                 }
                 return Results.Unauthorized();
             });

@@ -4,6 +4,6 @@ namespace ZALVATIA.Auth.Shared.Misc
     {
         Json,
         Multiform,
-        form_urlencode = Multiform
+        form_urlencode
     }
 }
