@@ -75,7 +75,7 @@ namespace ZALVATIA.Auth.Services
                 {
                     // Binds into the AuthProvider created above, so a missing section yields an
                     // empty provider rather than null.
-                    _configuration.GetSection(String.Format("Security:{0}", "AuthenticationAuthorityProvider")).Bind(provider);
+                    _configuration.GetSection(String.Format("Security:{0}", AUTHENTICATION_AUTHORITY_PROVIDER)).Bind(provider);
                 }
                 else
                 {

@@ -50,7 +50,7 @@ namespace ZALVATIA.Auth.Services
             {
                 if (ProviderName.Equals(AUTHENTICATION_AUTHORITY_PROVIDER))
                 {
-                    _configuration.GetSection("Security:AuthenticationAuthorityProvider").Bind(provider);
+                    _configuration.GetSection("Security:" + AUTHENTICATION_AUTHORITY_PROVIDER).Bind(provider);
                 }
                 else
                 {
