@@ -110,7 +110,7 @@ namespace ZALVATIA.Auth.Services
 
                         // The application claim is read from the expired access token so that the
                         // renewed token carries the same application.
-                        IAuthCredential ap = new AuthCredential
+                        IAuthCredential credential = new AuthCredential
                         {
                             Application = _jwtService.GetClaimFromJwt(provider.JwtAccessToken, eAuthClaimsExtension.ApplicationClaim.ToString()),
                             JwtAccessToken = provider.JwtAccessToken
@@ -118,18 +118,18 @@ namespace ZALVATIA.Auth.Services
 
                         // Falls back to the provider name when the old token has no application
                         // claim, matching what AuthenticateProvider sends.
-                        if (string.IsNullOrEmpty(ap.Application))
-                            ap.Application = provider.Name;
+                        if (string.IsNullOrEmpty(credential.Application))
+                            credential.Application = provider.Name;
 
                         try
                         {
-                            ap = await (provider.Url + "/Authentication/RefreshAuthentication/")
+                            credential = await (provider.Url + "/Authentication/RefreshAuthentication/")
                                 .WithOAuthBearerToken(provider.JwtRefreshToken) 
-                                .PostJsonAsync(ap)
+                                .PostJsonAsync(credential)
                                 .ReceiveJson<AuthCredential>();
                             // Only the access token is replaced; the refresh token stays the same
                             // until it expires and forces a full login.
-                            provider.JwtAccessToken = ap.JwtAccessToken;
+                            provider.JwtAccessToken = credential.JwtAccessToken;
                         }
                         catch (FlurlHttpException e)
                         {
@@ -159,7 +159,7 @@ namespace ZALVATIA.Auth.Services
         {
             var result = false;
 
-            IAuthCredential ap = new AuthCredential { Username = provider.Username, Password = provider.Password, Application = provider.Name};
+            IAuthCredential credential = new AuthCredential { Username = provider.Username, Password = provider.Password, Application = provider.Name};
 
             try
             {
@@ -172,18 +172,18 @@ namespace ZALVATIA.Auth.Services
                     switch (mode)
                     {
                         case eAuthProviderSendCredentialMode.Json:
-                            ap = await (provider.Url + "/Authentication/Authenticate/")
-                                .PostJsonAsync(ap)
+                            credential = await (provider.Url + "/Authentication/Authenticate/")
+                                .PostJsonAsync(credential)
                                 .ReceiveJson<AuthCredential>();
-                            provider.JwtAccessToken = ap.JwtAccessToken;
-                            provider.JwtRefreshToken = ap.JwtRefreshToken;
+                            provider.JwtAccessToken = credential.JwtAccessToken;
+                            provider.JwtRefreshToken = credential.JwtRefreshToken;
                             result = true;
                             break;
 
                         // Posts username and password as form parts to the bare provider URL, with
                         // no Authenticate path appended.
                         case eAuthProviderSendCredentialMode.Multiform:
-                            ap = await $"{provider.Url}"
+                            credential = await $"{provider.Url}"
                                 .PostMultipartAsync(mp =>
                                 {
                                     mp.AddStringParts(new
@@ -195,7 +195,7 @@ namespace ZALVATIA.Auth.Services
                                 .ReceiveJson<AuthCredential>();
                             // This mode stores no refresh token, so once the access token expires
                             // the provider logs in again instead of refreshing.
-                            provider.JwtAccessToken = ap.JwtAccessToken;
+                            provider.JwtAccessToken = credential.JwtAccessToken;
                             result = true;
                             break;
 
