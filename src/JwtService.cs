@@ -92,7 +92,7 @@ namespace ZALVATIA.Auth.Services
             var tokenHandler = new JwtSecurityTokenHandler();
             // Returns an empty string when the claim is missing; throws when the claim appears
             // more than once.
-            return tokenHandler.ReadJwtToken(jwttoken).Claims.SingleOrDefault(e => e.Type.Equals(claim))?.Value ?? string.Empty; ;
+            return tokenHandler.ReadJwtToken(jwttoken).Claims.SingleOrDefault(e => e.Type.Equals(claim))?.Value ?? string.Empty;
         }
 
         public async Task<IList<Claim>> GetJwtClaimsList(string jwttoken)
