@@ -65,13 +65,11 @@ namespace ZALVATIA.Auth.Services
         public IList<IAuthClaimBase> GetClaimsListFromJwt(string jwttoken)
         {
             var token = new JwtSecurityTokenHandler().ReadJwtToken(jwttoken);
-            var lst = token.Claims.Select(e => new AuthClaimBase()
+            return token.Claims.Select(e => new AuthClaimBase()
             {
                 Key = e.Type,
                 Value = e.Value,
-            }).ToList();
-            
-            return lst.ToList<IAuthClaimBase>();
+            }).ToList<IAuthClaimBase>();
         }
 
         public async Task<IList<IAuthClaimBase>> GetClaimsListFromJwtAsync(string jwttoken)
